@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.IO;
 using System.Threading;
 using System.Windows;
 using FenneMex.Core;

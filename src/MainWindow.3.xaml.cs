@@ -5,10 +5,8 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Windows;
-using Wpf.Ui.Appearance;
 using FenneMex.Core;
 using FenneMex.Models;
-using FenneMex.Pages;
 
 namespace FenneMex;
 
@@ -62,6 +60,8 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, INotifyPropertyC
 
 	    private void OnLogLinha(string linha)
 	    {
+        // As linhas do log chegam de threads de trabalho: a UI é atualizada pelo Dispatcher.
+        Dispatcher.BeginInvoke(() => LogAtual.Text = linha);
 	    }
 
     private void VerLog_Click(object sender, RoutedEventArgs e)

@@ -60,22 +60,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, INotifyPropertyC
                             .Concat(_relatorios.Where(i => i.Selecionado && i.Visivel))
                             .Concat(_preReqs.Where(i => i.Selecionado && itensDependemDism.Contains(i.Id)))
                             .ToList();
-        var downloadSem   = new SemaphoreSlim(2); // máx 2 downloads simultâneos
-        Task? dismTask    = null;
-        var filaInstalacao = new FilaInstalacao();
-
-        // Sistema primeiro; depois cada item aguarda sua posição na fila (instalação em série).
-        // Exceto pré-reqs (VC++) que não têm dependência de serviço — ficam em paralelo.
-        // Módulos/serviços aguardam conexões. Relatórios aguardam tudo.
-        Task prevBase = Task.CompletedTask;
-        string? nomePrevBase = null;
-        var depsBase    = new List<(string Nome, Task T)>();
-        var depsModulos = new List<(string Nome, Task T)>();
-        int posicaoFila = 0;
-        var allTasks = new List<Task>();
-
-        // Downloads FTP: mínimo 3s entre inícios para não esgotar conexões simultâneas
-        var ultimoInicioFtp = DateTime.MinValue;
+        var restantes = new List<ItemBase>();
 
         foreach (var item in ordem)
         {
@@ -113,56 +98,6 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, INotifyPropertyC
                 }
             }
 
-            long tamanhoConhecido = -1;
-
-            if (faraDownload)
-            {
-                try { await downloadSem.WaitAsync(_cts.Token); }
-                catch (OperationCanceledException) { cancelado = true; break; }
-
-                // Para Origem.Ftp, garante ≥3s entre inícios de download FTP
-                if (item.Origem == Origem.Ftp)
-                {
-                    var local = new FileInfo(Path.Combine(PastaDownloads, item.Arquivo));
-                    if (!local.Exists || local.Length <= 0)
-                    {
-                        const int intervaloMinFtpMs = 3000;
-                        var decorrido = (int)(DateTime.UtcNow - ultimoInicioFtp).TotalMilliseconds;
-                        var esperar   = intervaloMinFtpMs - decorrido;
-                        if (esperar > 0)
-                        {
-                            try { await Task.Delay(esperar, _cts.Token); }
-                            catch (OperationCanceledException)
-                            { downloadSem.Release(); cancelado = true; break; }
-                        }
-                        ultimoInicioFtp = DateTime.UtcNow;
-                    }
-                }
-            }
-
-            // Posição na fila: registrada aqui (ordem de seleção) — menor posição instala primeiro.
-            var mine  = new TaskCompletionSource();
-            var minhaPosicao = posicaoFila++;
-
-            // Pré-reqs (VC++) não criam serviço Windows — podem instalar em paralelo com
-            // os módulos que aguardam conexões. Exceto Crystal/wse3, que dependem do dism.
-            var ehBase = item is PreReq && !itensDependemDism.Contains(item.Id)
-                         && item.Origem != Origem.Sistema;
-
-            // Dependências FIFO: pré-requisito de serviço + serviços anteriores.
-            // Módulos/serviços aguardam conexões serem instaladas.
-            var deps = new List<(string Nome, Task T)>();
-            if (ehBase)
-                deps.Add((nomePrevBase ?? "", prevBase));
-            else
-            {
-                deps.AddRange(depsBase);
-                if (item is Servico svcDep && _conexoes.Contains(svcDep))
-                    deps.AddRange(depsModulos);
-                if (item is Modulo modDep && _relatorios.Contains(modDep))
-                    deps.AddRange(depsModulos);
-            }
-
             // Define o status inicial do item (baixando ou já pronto)
             if (faraDownload)
             {
@@ -172,100 +107,15 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, INotifyPropertyC
             else
                 item.Mensagem = null;
 
-            var tamanhoCapturado = tamanhoConhecido;
-            var mine_local = mine; // captura para a closure da task
-            var t = Task.Run(async () =>
-            {
-                try
-                {
-                    // 1. Download (com progresso em tempo real)
-                    if (faraDownload)
-                    {
-                        try
-                        {
-                            var progresso = new Progress<DownloadProgresso>(p => item.DefinirProgresso(p.Baixado, p.Total));
-                            var destino = Path.Combine(PastaDownloads, item.Arquivo);
-                            if (item.Origem == Origem.Web)
-                            {
-                                // HTTP com fallback para FTP.
-                                // Em caso de 404 / indisponível, preenche o aviso e pula a instalação.
-                                await BaixarUpdateAsync(item, destino, tamanhoCapturado, progresso, _cts.Token);
-                            }
-                            else if (item.Origem == Origem.Ftp)
-                            {
-                                await _ftp.BaixarAsync(FtpConfig.UrlFtp(item.Arquivo), destino, tamanhoCapturado, progresso, _cts.Token);
-                            }
-                            else
-                            {
-                                await BaixarHttpAsync(FtpConfig.UrlHttp(item.Arquivo), destino, progresso, _cts.Token);
-                            }
-                        }
-                        catch (OperationCanceledException)
-                        {
-                            var caminhoParcial = Path.Combine(PastaDownloads, item.Arquivo);
-                            RemoverArquivoParcial(caminhoParcial);
-                            throw; // propaga → TrySetException; caller sabe que foi por cancel
-                        }
-                        catch (DownloadIndisponivelException ex)
-                        {
-                            // Indisponível conhecido (404/HTTP code): não tenta FTP de novo, não loga "falhou"
-                            // como erro vermelho — é estado esperado (arquivo não publicado etc.).
-                            Log.Aviso($"{item.Nome}: indisponível no servidor (HTTP).");
-                            item.Status = StatusItem.Erro;
-                            item.Mensagem = ex.Message + " Verifique se o pacote com o programa atualizado foi publicado.";
-                            RemoverArquivoParcial(Path.Combine(PastaDownloads, item.Arquivo));
-                            mine_local.TrySetResult();
-                            return;
-                        }
-                    }
-
-                    // 2. Aguarda dependências (FIFO + serviços anteriores)
-                    item.Mensagem = null;
-                    foreach (var (nomeDep, depTask) in deps)
-                    {
-                        try { await depTask; }
-                        catch { item.Status = StatusItem.Erro; item.Mensagem = $"Cancelado: {nomeDep} falhou."; mine_local.TrySetResult(); return; }
-                    }
-
-                    // 3. Instalação serial (fila de posição); Sistema roda em paralelo
-                    if (item.Origem != Origem.Sistema && modo != ModoOperacao.Baixar)
-                    {
-                        // Fila estrita pela posição que o item ocupa na seleção.
-                        item.Status   = StatusItem.AguardandoFila;
-                        item.Mensagem = null;
-                        await filaInstalacao.AguardarVezAsync(minhaPosicao);
-                        item.Status    = StatusItem.Instalando;
-                        item.Mensagem  = null;
-                    }
-                    mine_local.TrySetResult();
-                }
-                catch (Exception ex) { mine_local.TrySetException(ex); }
-            });
-            allTasks.Add(t);
-
-            // Atualiza dependências FIFO para upstream
-            if (item.Origem == Origem.Sistema)
-            {
-                dismTask = t;
-            }
-            else if (modo != ModoOperacao.Baixar)
-            {
-                if (ehBase)
-                {
-                    prevBase      = mine.Task;
-                    nomePrevBase  = item.Nome;
-                    depsBase.Add((item.Nome, mine.Task));
-                }
-                else if (_modulos.Contains(item))
-                    depsModulos.Add((item.Nome, mine.Task));
-            }
+            restantes.Add(item);
         }
 
         AtualizarStatusAgregado();
 
-        // Aguarda todas as tasks
-        try { await Task.WhenAll(allTasks); }
-        catch { /* exceção já registrada no item */ }
+        // Os itens que restaram seguem para o motor de execução (MainWindow.6).
+        _itens = restantes;
+        await ExecutarAsync(modo, forcar);
+        cancelado = _cts.IsCancellationRequested;
 
         // Crystal: garante C:\Dordetec\Crystal\itextsharp.dll no disco ao fim da execução,
         // mesmo que a cópia feita pelo pacote do Crystal tenha falhado.

@@ -22,6 +22,20 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, System.Component
     private static readonly HttpClient _httpVersaoSvc = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
     private static readonly TimeSpan TimeoutSemDados = TimeSpan.FromSeconds(30);
 
+    // Estado da operação lido pelo motor de execução (MainWindow.6).
+    private List<ItemBase> _itens = new();
+    private readonly SemaphoreSlim _downloadSem = new(2); // máx 2 downloads simultâneos
+    private readonly FilaInstalacao _filaInstalacao = new();
+    private readonly Dictionary<string, TaskCompletionSource> _tasksItens = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>Corta o texto em <paramref name="max"/> caracteres, terminando com reticências.</summary>
+    private static string Limitar(string texto, int max)
+        => texto.Length <= max ? texto : texto[..(max - 1)] + "…";
+
+    /// <summary>Mensagem curta da falha para a linha do item: a primeira linha da mensagem.</summary>
+    private static string MensagemResumo(Exception ex)
+        => ex.Message.Split('\n')[0].Trim();
+
     private void MainWindow_LocationChanged(object sender, EventArgs e)
     {
         var wa = SystemParameters.WorkArea;

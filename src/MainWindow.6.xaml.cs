@@ -85,8 +85,23 @@ public partial class MainWindow : FluentWindow, System.ComponentModel.INotifyPro
                         deps.Add((depId, dt.Task));
             int minhaPosicao = posicao;
             long tamanhoCapturado = -1;
-            bool faraDownload = modo != ModoOperacao.Instalar;
-            if (faraDownload) await downloadSem.WaitAsync(_cts.Token);
+            // No modo Instalar, baixa só o que a operação deixou em Baixando (fora do cache ou relatório desatualizado).
+            bool faraDownload = modo != ModoOperacao.Instalar || item.Status == StatusItem.Baixando;
+            if (faraDownload)
+            {
+                try { await downloadSem.WaitAsync(_cts.Token); }
+                catch (OperationCanceledException)
+                {
+                    // Cancelado à espera da vez de baixar: quem não começou volta a Pendente e libera os dependentes.
+                    cancelado = true;
+                    foreach (var resto in selecionados.Skip(posicao))
+                    {
+                        resto.Status = StatusItem.Pendente;
+                        _tasksItens[resto.Id].TrySetResult();
+                    }
+                    break;
+                }
+            }
 
             tasks.Add(Task.Run(async () =>
             {
@@ -107,7 +122,7 @@ public partial class MainWindow : FluentWindow, System.ComponentModel.INotifyPro
                                 downloadSem.Release();
                                 downloadLiberado = true;
                             }
-                            await Dispatcher.InvokeAsync(() => { item.Mensagem = null; item.Status = StatusItem.Executando; AtualizarStatusAgregado(); });
+                            await Dispatcher.InvokeAsync(() => { item.Mensagem = null; item.Status = StatusItem.Instalando; AtualizarStatusAgregado(); });
 
                             if (modo == ModoOperacao.Baixar)
                             {
@@ -131,7 +146,7 @@ public partial class MainWindow : FluentWindow, System.ComponentModel.INotifyPro
                                 }
                             }
 
-                            await Dispatcher.InvokeAsync(() => item.Status = StatusItem.Executando);
+                            await Dispatcher.InvokeAsync(() => item.Status = StatusItem.Instalando);
                             Log.Info($"Executando {item.Arquivo} {item.ArgumentosExe}");
                             var progCmd = new Progress<double>(p => item.Progresso = p);
                             bool ehDism = string.Equals(item.Arquivo, "dism.exe", StringComparison.OrdinalIgnoreCase);
@@ -305,7 +320,7 @@ public partial class MainWindow : FluentWindow, System.ComponentModel.INotifyPro
                             return;
                         }
 
-                        await Dispatcher.InvokeAsync(() => item.Status = StatusItem.Executando);
+                        await Dispatcher.InvokeAsync(() => item.Status = StatusItem.Instalando);
                         Log.Info($"Instalando {item.Arquivo}");
                         int code;
                         if (item is Servico serv)
@@ -313,7 +328,7 @@ public partial class MainWindow : FluentWindow, System.ComponentModel.INotifyPro
                             var progInst = new Progress<double>(p => item.Progresso = p);
                             code = await ServiceInstaller.InstalarAsync(serv, finalPath, progInst, _cts.Token);
                         }
-                        else if (item.Tipo == TipoInstalador.Msi)
+                        else if (item.Tipo == TipoArquivo.Msi)
                         {
                             code = await Installer.ExecutarMsiAsync(finalPath, _cts.Token);
                         }
@@ -322,13 +337,13 @@ public partial class MainWindow : FluentWindow, System.ComponentModel.INotifyPro
                             await Dispatcher.InvokeAsync(() =>
                                 item.Mensagem = "Aguardando SQL Server — baixando a mídia e instalando (pode demorar vários minutos)…");
                             var progSql = new Progress<double>(p => item.Progresso = p);
-                            var logFileSql = new Progress<string>(arq => LogAtual.Text = $"Lendo {arq}…");
+                            var logFileSql = new Progress<string>(arq => Dispatcher.BeginInvoke(() => LogAtual.Text = $"Lendo {arq}…"));
                             code = await Installer.InstalarSqlServerAsync(finalPath, item.ArgumentosExe ?? "", progSql, _cts.Token, logFileSql);
                         }
                         else if (item.Id == "ssms")
                         {
                             var progSsms = new Progress<double>(p => item.Progresso = p);
-                            var logFileSsms = new Progress<string>(arq => LogAtual.Text = $"Lendo {arq}…");
+                            var logFileSsms = new Progress<string>(arq => Dispatcher.BeginInvoke(() => LogAtual.Text = $"Lendo {arq}…"));
                             code = await Installer.InstalarSsmsAsync(finalPath, item.ArgumentosExe ?? "", progSsms, logFileSsms, _cts.Token);
                         }
                         else

@@ -104,7 +104,7 @@ public partial class MainWindow : FluentWindow, INotifyPropertyChanged
             var bi = _modulos.FirstOrDefault(m => m.Id == "dashboard_bi");
             if (bi is not null) bi.Mensagem = "Aviso: curl.exe ausente no Windows — necessário para o update automático do Dashboard.";
         }
-        _ = CarregarVersoesAsync(mostrarProgresso: true);
+        _ = CarregarVersoesAsync(atualizarEtapa: true);
         runVersao.Text = $"v{AutoUpdater.VersaoLocalTexto}";
         _ = VerificarAtualizacaoInstaladorAsync();
         _ = VerificarVersaoServicosAsync();
@@ -133,7 +133,7 @@ public partial class MainWindow : FluentWindow, INotifyPropertyChanged
             await VerificarVersaoConexoesAsync();
             await VerificarVersaoAppsAsync();
             await VerificarVersaoRelatoriosAsync();
-            await CarregarVersoesAsync(mostrarProgresso: false);
+            await CarregarVersoesAsync(atualizarEtapa: false);
             await VerificarAtualizacaoInstaladorAsync();
         }
         catch { /* periódico silencioso — falha não incomoda o usuário */ }

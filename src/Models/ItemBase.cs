@@ -34,6 +34,8 @@ public abstract class ItemBase : INotifyPropertyChanged
     /// Quando null/empty, o item é independente.
     /// </summary>
     public string? GrupoExclusivo { get; init; }
+    /// <summary>Ids dos itens que precisam terminar antes deste instalar, separados por ";" ou ",".</summary>
+    public string? DependeDe { get; init; }
 
     private bool _selecionado;
     public bool Selecionado

@@ -64,6 +64,11 @@ public sealed class Servico : ItemBase
 
     public bool TemCredenciaisSalvas => RequerCredenciais && !string.IsNullOrEmpty(CaminhoCredenciais) && File.Exists(CaminhoCredenciais);
 
+    /// <summary>Serviço servidor: os clientes (<see cref="EhSsmsClient"/>) esperam ele instalar.</summary>
+    public bool EhServidor { get; init; }
+    /// <summary>Cliente dos serviços servidores: instala depois deles.</summary>
+    public bool EhSsmsClient { get; init; }
+
     /// <summary>Indica se o serviço deve ser registrado no Windows Service Manager.</summary>
     public bool RegistrarComoServico { get; init; } = true;
 

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace FenneMex;
+
+public partial class App : Application
+{
+}

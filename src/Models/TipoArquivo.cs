@@ -1,0 +1,10 @@
+namespace FenneMex.Models;
+
+/// <summary>
+/// Tipo do instalador baixado: executável de setup ou pacote do Windows Installer.
+/// </summary>
+public enum TipoArquivo
+{
+    Exe,
+    Msi,
+}
