@@ -126,7 +126,7 @@ public partial class MainWindow : FluentWindow, System.ComponentModel.INotifyPro
 
                             if (modo == ModoOperacao.Baixar)
                             {
-                                await Dispatcher.InvokeAsync(() => { item.Mensagem = null; item.DownloadConcluido = true; });
+                                await Dispatcher.InvokeAsync(() => { item.Mensagem = null; item.DownloadConcluido = true; item.Status = StatusItem.Sucesso; });
                                 return;
                             }
 

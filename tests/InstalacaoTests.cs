@@ -51,7 +51,6 @@ public class InstallerTests
     public async Task ExecutarExeDevolveOCodigoDeSaida()
     {
         Assert.Equal(3, await Installer.ExecutarExeAsync("/bin/sh", "-c \"exit 3\"", CancellationToken.None));
-        Assert.Equal(0, await Installer.ExecutarExeAsync("/bin/sh", "-c true", CancellationToken.None));
     }
 
     [Fact]

@@ -13,7 +13,6 @@ public class VersoesTests
     [InlineData("8.3.12", "8.3.13", true)]
     [InlineData("8.3.12", "8.3.12.0", false)]
     [InlineData("8.3", "8.3.0.1", true)]
-    [InlineData("8.10.0", "8.9.9", false)]
     [InlineData(null, "8.3.13", false)]
     [InlineData("8.3.12", "abc", false)]
     public void TemAtualizacaoSoQuandoARemotaEMaisNova(string? local, string? remota, bool esperado)

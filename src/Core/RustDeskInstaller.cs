@@ -57,7 +57,9 @@ internal static class RustDeskInstaller
         await File.WriteAllBytesAsync(setup, await _http.GetByteArrayAsync(FtpConfig.UrlHttp(ArquivoSetup), ct), ct);
 
         Log.Info("RustDesk: instalando…");
-        await Installer.ExecutarExeAsync(setup, "--silent-install", ct);
+        int codigo = await Installer.ExecutarExeAsync(setup, "--silent-install", ct);
+        if (codigo != 0)
+            throw new Exception($"O instalador do RustDesk retornou código {codigo}.");
         await AguardarServicoAsync(ct);
 
         var senha = RandomNumberGenerator.GetString("abcdefghijkmnpqrstuvwxyzABCDEFGHJKLMNPQRSTUVWXYZ23456789", 12);

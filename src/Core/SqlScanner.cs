@@ -136,12 +136,13 @@ internal static class SqlScanner
         var respostas = new List<(IPAddress, byte[])>();
         using var udp = new UdpClient(AddressFamily.InterNetwork) { EnableBroadcast = broadcast };
         byte[] pedido = [0x02];
-        foreach (var host in hosts)
+        var destinos = hosts.Select(h => new IPEndPoint(h, PortaBrowser)).ToList();
+        if (broadcast) destinos.Add(new IPEndPoint(IPAddress.Broadcast, PortaBrowser));
+        foreach (var destino in destinos)
         {
-            try { await udp.SendAsync(pedido, new IPEndPoint(host, PortaBrowser), ct); }
-            catch (SocketException) { /* host inalcançável: segue */ }
+            try { await udp.SendAsync(pedido, destino, ct); }
+            catch (SocketException) { /* destino inalcançável: segue */ }
         }
-        if (broadcast) await udp.SendAsync(pedido, new IPEndPoint(IPAddress.Broadcast, PortaBrowser), ct);
 
         using var prazo = CancellationTokenSource.CreateLinkedTokenSource(ct);
         prazo.CancelAfter(EsperaBrowser);
