@@ -47,24 +47,9 @@ internal static class Catalogo
                 Descricao = "Recurso do Windows, habilitado pelo DISM.", IgnorarForcar = true,
                 Detectar = Detector.NetFramework35Instalado,
             },
-            new()
-            {
-                Id = "netdesktop10", Nome = ".NET 10 Desktop Runtime", Arquivo = "windowsdesktop-runtime-10-win-x64.exe",
-                Origem = Origem.Url, UrlDireta = "https://aka.ms/dotnet/10.0/windowsdesktop-runtime-win-x64.exe",
-                ArgumentosExe = ArgumentosRuntime, IgnorarForcar = true, Detectar = Detector.NetDesktop10Instalado,
-            },
-            new()
-            {
-                Id = "netdesktop11", Nome = ".NET 11 Desktop Runtime", Arquivo = "windowsdesktop-runtime-11-win-x64.exe",
-                Origem = Origem.Url, UrlDireta = "https://aka.ms/dotnet/11.0/windowsdesktop-runtime-win-x64.exe",
-                ArgumentosExe = ArgumentosRuntime, IgnorarForcar = true, Detectar = Detector.NetDesktop11Instalado,
-            },
-            new()
-            {
-                Id = "aspnetcore11", Nome = "ASP.NET Core 11 Runtime", Arquivo = "aspnetcore-runtime-11-win-x64.exe",
-                Origem = Origem.Url, UrlDireta = "https://aka.ms/dotnet/11.0/aspnetcore-runtime-win-x64.exe",
-                ArgumentosExe = ArgumentosRuntime, IgnorarForcar = true, Detectar = Detector.AspNetCore11Instalado,
-            },
+            NovoRuntime("netdesktop10", ".NET 10 Desktop Runtime", "windowsdesktop-runtime", 10, Detector.NetDesktop10Instalado),
+            NovoRuntime("netdesktop11", ".NET 11 Desktop Runtime", "windowsdesktop-runtime", 11, Detector.NetDesktop11Instalado),
+            NovoRuntime("aspnetcore11", "ASP.NET Core 11 Runtime", "aspnetcore-runtime", 11, Detector.AspNetCore11Instalado),
             new()
             {
                 Id = "sql2025_express", Nome = "SQL Server 2025 Express", Arquivo = "SQL2025-SSEI-Expr.exe",
@@ -184,6 +169,14 @@ internal static class Catalogo
         NovoRelatorio("rel_fabrica", "Relatórios da Fábrica", "RelatoriosFabrica.exe", requerModulo: "fabrica"),
         NovoRelatorio("rel_estoque", "Relatórios do Estoque.net", "RelatoriosEstoque.exe", requerModulo: "estoque", ocultarSeModulo: "fabrica"),
     ];
+
+    /// <summary>Runtime .NET baixado do endereço oficial (aka.ms) da versão maior.</summary>
+    private static PreReq NovoRuntime(string id, string nome, string pacote, int versao, Func<bool> detectar) => new()
+    {
+        Id = id, Nome = nome, Arquivo = $"{pacote}-{versao}-win-x64.exe", Origem = Origem.Url,
+        UrlDireta = $"https://aka.ms/dotnet/{versao}.0/{pacote}-win-x64.exe",
+        ArgumentosExe = ArgumentosRuntime, IgnorarForcar = true, Detectar = detectar,
+    };
 
     private static Modulo NovoModulo(string id, string nome, string arquivo, string upgradeCode, int codPrograma, bool principal) => new()
     {
