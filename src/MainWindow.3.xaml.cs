@@ -84,7 +84,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, INotifyPropertyC
     private void ChkTodosConexoes_Changed(object sender, RoutedEventArgs e) { if (_ignorarChkTodos) return; bool v = chkTodosConexoes.IsChecked == true; foreach (var c in _conexoes.Where(x => x.VisivelFinal)) c.Selecionado = v; }
     private void ChkTodosRelatorios_Changed(object sender, RoutedEventArgs e) { if (_ignorarChkTodos) return; bool v = chkTodosRelatorios.IsChecked == true; foreach (var r in _relatorios.Where(x => x.VisivelFinal)) r.Selecionado = v; }
 
-    private void MarcarTudoPreReqs_Click(object sender, RoutedEventArgs e) { bool all = _preReqs.All(p => p.Selecionado); chkTodosPreReqs.IsChecked = !all; }
+    private void MarcarTudoPreReqs_Click(object sender, RoutedEventArgs e) { bool all = _preReqs.Where(p => p.VisivelFinal).All(p => p.Selecionado); chkTodosPreReqs.IsChecked = !all; ChkTodosPreReqs_Changed(sender, e); }
     private void DesmarcarTudo_Click(object sender, RoutedEventArgs e)
     {
         _ignorarChkTodos = true;
