@@ -23,7 +23,6 @@ public partial class MainWindow : FluentWindow, System.ComponentModel.INotifyPro
         var selecionados = _itens.Where(i => i.Selecionado).ToList();
         if (selecionados.Count == 0) { Log.Info("Nada selecionado."); return; }
 
-        _cts = new CancellationTokenSource();
         bool cancelado = false;
         var downloadSem = _downloadSem;
         var filaInstalacao = _filaInstalacao;

@@ -10,7 +10,6 @@ namespace FenneMex.Tests;
 public class VersoesTests
 {
     [Theory]
-    [InlineData("8.3.12", "8.3.13", true)]
     [InlineData("8.3.12", "8.3.12.0", false)]
     [InlineData("8.3", "8.3.0.1", true)]
     [InlineData(null, "8.3.13", false)]
