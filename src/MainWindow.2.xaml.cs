@@ -33,6 +33,7 @@ public partial class MainWindow
                 return;
             }
             _versaoNovaInstalador = nova;
+            runVersao.Text = antes;
         }
 
         if (MessageBox.Show(this,

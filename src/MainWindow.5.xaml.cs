@@ -51,5 +51,5 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, System.Component
     }
 
     internal static bool ModuloJaTemUltimaVersao(Modulo m)
-        => m.Status == StatusItem.JaInstalado || !string.IsNullOrEmpty(m.VersaoLocal);
+        => (m.Status == StatusItem.JaInstalado || !string.IsNullOrEmpty(m.VersaoLocal)) && !m.TemAtualizacao;
 }

@@ -22,7 +22,7 @@ public partial class WindowCredenciais
         {
             MessageBox.Show("Serviço não tem caminho de credenciais configurado.",
                 "Credenciais", MessageBoxButton.OK, MessageBoxImage.Error);
-            Close();
+            Loaded += (_, _) => Close();
             return;
         }
 

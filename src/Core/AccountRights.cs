@@ -78,10 +78,10 @@ internal static class AccountRights
             sam = usuario;
         }
 
-        const int LOGON32_LOGON_INTERACTIVE = 2;
+        const int LOGON32_LOGON_NETWORK = 3;
         const int LOGON32_PROVIDER_DEFAULT = 0;
 
-        if (LogonUser(sam, dominio, senha, LOGON32_LOGON_INTERACTIVE, LOGON32_PROVIDER_DEFAULT, out var token))
+        if (LogonUser(sam, dominio, senha, LOGON32_LOGON_NETWORK, LOGON32_PROVIDER_DEFAULT, out var token))
         {
             CloseHandle(token);
             return ResultadoValidacao.Sucesso;

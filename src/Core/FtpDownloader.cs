@@ -215,6 +215,7 @@ internal sealed class FtpDownloader
                 var vencedor = await Task.WhenAny(leituraTask, Task.Delay(60000, ct));
                 if (vencedor != leituraTask)
                 {
+                    ct.ThrowIfCancellationRequested();
                     try { srcLocal.Dispose(); } catch { }
                     throw new TimeoutException($"Servidor FTP não enviou bytes em 60s (recebido {bytes}/{totalEsperado} bytes).");
                 }
