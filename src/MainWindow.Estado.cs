@@ -22,7 +22,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, System.Component
     private static readonly HttpClient _httpVersaoSvc = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
     private static readonly TimeSpan TimeoutSemDados = TimeSpan.FromSeconds(30);
 
-    // Estado da operação lido pelo motor de execução (MainWindow.6).
+    // Estado da operação lido pelo motor de execução (MainWindow.Motor.cs).
     private List<ItemBase> _itens = new();
     private readonly SemaphoreSlim _downloadSem = new(2); // máx 2 downloads simultâneos
     private readonly FilaInstalacao _filaInstalacao = new();

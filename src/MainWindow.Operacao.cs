@@ -112,7 +112,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, INotifyPropertyC
 
         AtualizarStatusAgregado();
 
-        // Os itens que restaram seguem para o motor de execução (MainWindow.6).
+        // Os itens que restaram seguem para o motor de execução (MainWindow.Motor.cs).
         _itens = restantes;
         await ExecutarAsync(modo, forcar);
         cancelado = _cts.IsCancellationRequested;
