@@ -24,8 +24,6 @@ public partial class MainWindow : FluentWindow, System.ComponentModel.INotifyPro
         if (selecionados.Count == 0) { Log.Info("Nada selecionado."); return; }
 
         bool cancelado = false;
-        var downloadSem = _downloadSem;
-        var filaInstalacao = _filaInstalacao;
 
         // Calcula dependências dentro da seleção atual (servidor entre elas).
         var serverIdsSel = new HashSet<string>(selecionados
@@ -88,7 +86,7 @@ public partial class MainWindow : FluentWindow, System.ComponentModel.INotifyPro
             bool faraDownload = modo != ModoOperacao.Instalar || item.Status == StatusItem.Baixando;
             if (faraDownload)
             {
-                try { await downloadSem.WaitAsync(_cts.Token); }
+                try { await _downloadSem.WaitAsync(_cts.Token); }
                 catch (OperationCanceledException)
                 {
                     // Cancelado à espera da vez de baixar: quem não começou volta a Pendente e libera os dependentes.
@@ -118,7 +116,7 @@ public partial class MainWindow : FluentWindow, System.ComponentModel.INotifyPro
                             // Comando do sistema: não baixa nada, devolve o slot de download.
                             if (faraDownload)
                             {
-                                downloadSem.Release();
+                                _downloadSem.Release();
                                 downloadLiberado = true;
                             }
                             await Dispatcher.InvokeAsync(() => { item.Mensagem = null; item.Status = StatusItem.Instalando; AtualizarStatusAgregado(); });
@@ -251,7 +249,7 @@ public partial class MainWindow : FluentWindow, System.ComponentModel.INotifyPro
                             }
 
                             await Dispatcher.InvokeAsync(() => item.DownloadConcluido = true);
-                            downloadSem.Release();
+                            _downloadSem.Release();
                             downloadLiberado = true;
                         }
 
@@ -303,7 +301,7 @@ public partial class MainWindow : FluentWindow, System.ComponentModel.INotifyPro
                             await Dispatcher.InvokeAsync(() => item.Mensagem = null);
 
                         _cts.Token.ThrowIfCancellationRequested();
-                        await filaInstalacao.EntrarAsync(minhaPosicao, _cts.Token);
+                        await _filaInstalacao.EntrarAsync(minhaPosicao, _cts.Token);
                         entrouNaFila = true;
                         _cts.Token.ThrowIfCancellationRequested();
 
@@ -382,9 +380,9 @@ public partial class MainWindow : FluentWindow, System.ComponentModel.INotifyPro
                 {
                     if (!downloadLiberado)
                     {
-                        try { downloadSem.Release(); } catch { }
+                        try { _downloadSem.Release(); } catch { }
                     }
-                    if (entrouNaFila) filaInstalacao.Sair();
+                    if (entrouNaFila) _filaInstalacao.Sair();
                     mine.TrySetResult();
                     await Dispatcher.InvokeAsync(AtualizarStatusAgregado);
                 }

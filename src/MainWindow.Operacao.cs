@@ -67,8 +67,8 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, INotifyPropertyC
             if (_cts.IsCancellationRequested) break;
 
             // Já detectado → marca como ignorado e PULA o download por completo.
-            var ehPreReq = item is PreReq && ((PreReq)item).IgnorarForcar;
-            if (!(forcar || item is Servico) || ehPreReq)
+            var ignoraForcar = item is PreReq { IgnorarForcar: true };
+            if (!(forcar || item is Servico) || ignoraForcar)
             {
                 // "Forçar reinstalação" marca tudo para instalar novamente, mesmo
                 // que a detecção diga que já existe; IgnorarForcar mantém o
@@ -88,7 +88,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, INotifyPropertyC
             if (!faraDownload && RelatorioCacheDesatualizado(item))
                 faraDownload = true; // relatório em cache desatualizado → baixar versão nova
             // "Forçar reinstalação" (ou cache antigo de serviço) → limpa o cache.
-            if (faraDownload && (item is Servico || (forcar && !ehPreReq) || RelatorioCacheDesatualizado(item)))
+            if (faraDownload && (item is Servico || (forcar && !ignoraForcar) || RelatorioCacheDesatualizado(item)))
             {
                 var antigo = new FileInfo(Path.Combine(PastaDownloads, item.Arquivo));
                 if (antigo.Exists)
@@ -174,8 +174,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, INotifyPropertyC
         {
             var url = FtpConfig.UrlFtpSub("crystal", "itextsharp.dll");
             const string nomeDll = "itextsharp.dll";
-            const string nomeArquivoCache = "itextsharp.dll";
-            var dest = new FileInfo(Path.Combine(PastaDownloads, nomeArquivoCache));
+            var dest = new FileInfo(Path.Combine(PastaDownloads, nomeDll));
 
             // Baixa o arquivo para a pasta de downloads se ainda não estiver em cache.
             if (!dest.Exists || dest.Length == 0)

@@ -329,8 +329,7 @@ public partial class MainWindow : FluentWindow, INotifyPropertyChanged
             if (_relatoriosEmDia.Add(r.Id))
             {
                 r.Selecionado = false;
-                var status = r.Status;
-                if (status == StatusItem.Pendente || status == StatusItem.Ignorado)
+                if (r.Status is StatusItem.Pendente or StatusItem.Ignorado)
                     r.Status = StatusItem.JaInstalado;
                 Core.Log.Info($"{r.Nome}: em dia (v{r.VersaoLocal}) — desmarcado.");
             }

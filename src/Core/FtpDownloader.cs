@@ -167,8 +167,7 @@ internal sealed class FtpDownloader
         try
         {
             // Cancelamento real (WaitAsync) enquanto aguarda a resposta do servidor.
-            var respBase = await req.GetResponseAsync().WaitAsync(ct);
-            resp = (FtpWebResponse)respBase;
+            resp = (FtpWebResponse)await req.GetResponseAsync().WaitAsync(ct);
 
             long totalEsperado = tamanhoConhecido > 0
                 ? tamanhoConhecido
@@ -187,12 +186,10 @@ internal sealed class FtpDownloader
 
             // Fecha os streams de rede/resposta no momento do cancelamento, destravando leituras
             // pendentes de imediato.
-            var srcLocalCapturado = srcLocal;
-            var respLocalCapturado = resp;
             using var ctReg = ct.Register(() =>
             {
-                try { srcLocalCapturado?.Dispose(); } catch { }
-                try { respLocalCapturado?.Dispose(); } catch { }
+                try { srcLocal?.Dispose(); } catch { }
+                try { resp?.Dispose(); } catch { }
             });
 
             var buf = new byte[81920];
