@@ -158,7 +158,7 @@ public partial class MainWindow
         {
             // Desmarcou sozinho: todos voltam a ser opções de novo.
             var servidor = rdbServidor?.IsChecked == true; // Windows Terminal não tem SQL: não traz o SQL de volta.
-            var fabricaEntraNaOperacao =
+            var principalInstalado =
                 _modulos.OfType<Modulo>().Any(m => m.Principal && m.Status == StatusItem.JaInstalado);
             foreach (var x in outros)
             {
@@ -166,7 +166,7 @@ public partial class MainWindow
                 {
                     x.Visivel = servidor;
                 }
-                else if (x is Modulo { Principal: true } && fabricaEntraNaOperacao &&
+                else if (x is Modulo { Principal: true } && principalInstalado &&
                          x.Status != StatusItem.JaInstalado)
                 {
                     // Instalado continua visível (atualização); o principal que falta fica oculto.
@@ -211,7 +211,7 @@ public partial class MainWindow
             }
             else
             {
-                // O alternador automático do GrupoExclusivo pode ter ocultado o côngeno antes de voltar ao modo Servidor.
+                // O alternador automático do GrupoExclusivo pode ter ocultado o outro do grupo antes de voltar ao modo Servidor.
                 sql.Visivel = !_preReqs.Any(p => p.GrupoExclusivo == "sql2025" && p.Selecionado && !ReferenceEquals(p, sql));
             }
         }
@@ -387,12 +387,12 @@ public partial class MainWindow
         {
             // Algum principal instalado → esconde os principais que não estão instalados.
             var esconderOutroPrincipal = algumInstalado && !ContaComoInstalado(m);
-            var esconderPorqueAlternativoEstaNaModalidade =
+            var esconderPorqueOutroSelecionado =
                 jaSelecionado is not null && !ReferenceEquals(m, jaSelecionado);
             var esconderEstoqueNet =
                 fabricaPrincipalPresente && m.Id == "estoque";
 
-            m.Visivel = !(esconderOutroPrincipal || esconderPorqueAlternativoEstaNaModalidade || esconderEstoqueNet);
+            m.Visivel = !(esconderOutroPrincipal || esconderPorqueOutroSelecionado || esconderEstoqueNet);
             if (esconderOutroPrincipal || esconderEstoqueNet)
             {
                 m.Selecionado = false;
@@ -439,10 +439,10 @@ public partial class MainWindow
     /// </summary>
     private void AplicarVisibilidadeDependentesDeModulo()
     {
-        var principaisPorId = _modulos.OfType<Modulo>().ToDictionary(m => m.Id);
+        var modulosPorId = _modulos.OfType<Modulo>().ToDictionary(m => m.Id);
 
         bool Presente(string id) =>
-            principaisPorId.TryGetValue(id, out var p)
+            modulosPorId.TryGetValue(id, out var p)
             && (p.Status == StatusItem.JaInstalado || !string.IsNullOrEmpty(p.VersaoLocal) || p.Selecionado);
 
         foreach (var rel in _relatorios.Where(r => !string.IsNullOrEmpty(r.RequerModuloId) || !string.IsNullOrEmpty(r.OcultarSeModuloId)))

@@ -18,7 +18,7 @@ namespace FenneMex;
 
 public partial class MainWindow : FluentWindow, System.ComponentModel.INotifyPropertyChanged
 {
-    async Task ExecutarAsync(ModoOperacao modo, bool forcar)
+    async Task ExecutarItensAsync(ModoOperacao modo, bool forcar)
     {
         var selecionados = _itens.Where(i => i.Selecionado).ToList();
         if (selecionados.Count == 0) { Log.Info("Nada selecionado."); return; }

@@ -114,7 +114,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, INotifyPropertyC
 
         // Os itens que restaram seguem para o motor de execução (MainWindow.Motor.cs).
         _itens = restantes;
-        await ExecutarAsync(modo, forcar);
+        await ExecutarItensAsync(modo, forcar);
         cancelado = _cts.IsCancellationRequested;
 
         // Crystal: garante C:\Dordetec\Crystal\itextsharp.dll no disco ao fim da execução,
